@@ -64,7 +64,6 @@ public partial class MainForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Select the Maplestory Null install folder (contains Maplestory Null.exe)",
-            UseDescriptionForTitle = true,
             SelectedPath = Directory.Exists(txtInstallDir.Text) ? txtInstallDir.Text : ""
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
