@@ -144,7 +144,6 @@ public sealed class ClientUpdater
         {
             ct.ThrowIfCancellationRequested();
             var file = toFetch[i];
-            var filesDone = i;
             var target = LocalPath(installDir, file);
             var temp = target + ".download";
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
@@ -162,7 +161,7 @@ public sealed class ClientUpdater
                         bytesDone += read;
                         progress?.Report(new UpdateProgress
                         {
-                            Status = $"Downloading {file.Path}...", FilesDone = filesDone, FilesTotal = toFetch.Count,
+                            Status = $"Downloading {file.Path}...", FilesDone = i, FilesTotal = toFetch.Count,
                             BytesDone = bytesDone, BytesTotal = bytesTotal
                         });
                     }, ct).ConfigureAwait(false);
