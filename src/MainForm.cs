@@ -5,7 +5,7 @@ public partial class MainForm : Form
     private readonly string _defaultManifestUrl;
     private CancellationTokenSource? _cts;
 
-    public MainForm()
+    public MainForm(string? installDir = null)
     {
         InitializeComponent();
         // The environment variable wins over the built-in URL, which is how a --manifest argument
@@ -13,7 +13,7 @@ public partial class MainForm : Form
         _defaultManifestUrl = Environment.GetEnvironmentVariable("NULL_LAUNCHER_MANIFEST")
             ?? "https://updates.example/client/manifest.json";
         txtManifest.Text = _defaultManifestUrl;
-        txtInstallDir.Text = SuggestInstallDir();
+        txtInstallDir.Text = installDir ?? SuggestInstallDir();
         UpdateUiIdle();
     }
 

@@ -51,7 +51,7 @@ internal static class Program
 
         if (mode == "ui")
         {
-            Application.Run(new MainForm());
+            Application.Run(new MainForm(dirOverride));
             return;
         }
 

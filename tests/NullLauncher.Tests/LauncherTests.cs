@@ -137,31 +137,34 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void WindowCheckDownloadsIntoTheInstallFolder()
+    public void WindowCheckDownloadsIntoTheFolderGivenWithDir()
     {
         var url = StartServer();
         string? status = null;
         var thread = new Thread(() =>
         {
-            using var form = new MainForm();
-            T Field<T>(string name) => (T)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic
-                | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
-            Field<TextBox>("txtInstallDir").Text = Install;
-            Field<TextBox>("txtManifest").Text = url;
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) =>
+            const System.Reflection.BindingFlags Hidden = System.Reflection.BindingFlags.NonPublic
+                | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+            Application.Idle += Started;
+            typeof(MainForm).Assembly.GetType("NullLauncher.Program")!.GetMethod("Main", Hidden)!
+                .Invoke(null, new object[] { new[] { "--manifest", url, "--dir", Install } });
+
+            void Started(object? sender, EventArgs e)
             {
-                if (!Field<Button>("btnCheck").Enabled)
-                    return;
-                status = Field<Label>("lblStatus").Text;
-                form.Close();
-            };
-            form.Shown += (_, _) =>
-            {
+                Application.Idle -= Started;
+                var form = Application.OpenForms.OfType<MainForm>().Single();
+                T Field<T>(string name) => (T)typeof(MainForm).GetField(name, Hidden)!.GetValue(form)!;
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (_, _) =>
+                {
+                    if (!Field<Button>("btnCheck").Enabled)
+                        return;
+                    status = Field<Label>("lblStatus").Text;
+                    form.Close();
+                };
                 Field<Button>("btnCheck").PerformClick();
                 timer.Start();
-            };
-            Application.Run(form);
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
